@@ -58,13 +58,11 @@ internal static class Program
                 Console.WriteLine(Status(ai, enemy));
                 return true;
         }
-        if (!enemy)
-        {
-            Console.WriteLine("No Faussaire: " + string.Join(' ', w));
-            return true;
-        }
         switch (w[0], w.Length)
         {
+            case ("monster", 4) or ("grab", 1) or ("release", 1) or ("hurt", 2) or ("stun", 2) when !enemy:
+                Console.WriteLine("No Faussaire: " + string.Join(' ', w));
+                return true;
             case ("monster", 4):
                 StandInHost.MoveBody(enemy, new Vector3(F(w[1]), F(w[2]), F(w[3])));
                 return true;

@@ -33,7 +33,6 @@ namespace UnityEngine
             triangles[submesh] = indices;
         }
 
-        public int[] GetTriangles(int submesh) => triangles[submesh];
         public void RecalculateBounds() { }
         public void RecalculateTangents() { }
     }
@@ -106,7 +105,6 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => shader != null && Array.IndexOf(shader.properties, name) >= 0;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
     }
 
     public class MaterialPropertyBlock

@@ -242,26 +242,17 @@ public struct Color
     }
 
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color red => new Color(1f, 0f, 0f, 1f);
 
     public static Color Lerp(Color a, Color b, float t)
     {
         t = Mathf.Clamp01(t);
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
-
-    public override string ToString()
-    {
-        CultureInfo c = CultureInfo.InvariantCulture;
-        return "RGBA(" + r.ToString("F3", c) + ", " + g.ToString("F3", c) + ", " + b.ToString("F3", c) + ", " + a.ToString("F3", c) + ")";
-    }
 }
 
 public static class Random
 {
-    private static System.Random rng = new System.Random();
-
-    public static void InitState(int seed) => rng = new System.Random(seed);
+    private static readonly System.Random rng = new System.Random();
 
     public static int Range(int minInclusive, int maxExclusive) =>
         maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);

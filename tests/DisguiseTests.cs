@@ -210,6 +210,10 @@ public class DisguiseTests
         StandInHost.Wait(0.6f);
         Assert.True(Host.EyeDrawn);
         Assert.True(Host.Model.Find("TeethLower").GetComponent<Renderer>().enabled);
+        Rigidbody rb = Host.Enemy.Rigidbody.rb;
+        rb.transform.rotation = Quaternion.Euler(30f, 0f, 0f);
+        StandInHost.Wait(0.05f);
+        Assert.True(rb.angularVelocity.x < 0f);
         StandInHost.Hurt(Host.Enemy, 1);
         StandInHost.Wait(0.05f);
         MaterialPropertyBlock block = new MaterialPropertyBlock();
