@@ -143,9 +143,7 @@ public class DisguiseTests
     [Fact]
     public void J10_LeapsOverWhatItCanClearAndTowardATargetPastItsPath()
     {
-        Host.Spawned(new Vector3(6.5f, 0.155f, 18f), new Vector3(7f, 0f, 17f));
-        StandInHost.Grab(Host.Enemy);
-        StandInHost.Wait(1.2f);
+        Hunting(new Vector3(6.5f, 0.155f, 18f), new Vector3(7f, 0f, 17f));
         StandInHost.MoveBody(Host.Enemy, new Vector3(4.6f, 0.155f, 18f));
         StandInHost.MovePlayer(new Vector3(8.5f, 0f, 18f));
         StandInHost.Wait(1f);
@@ -160,9 +158,7 @@ public class DisguiseTests
     [Fact]
     public void ATooTallWallIsNotLeapt()
     {
-        Host.Spawned(new Vector3(10.7f, 0.155f, 10f), new Vector3(11f, 0f, 9f));
-        StandInHost.Grab(Host.Enemy);
-        StandInHost.Wait(1.2f);
+        Hunting(new Vector3(10.7f, 0.155f, 10f), new Vector3(11f, 0f, 9f));
         StandInHost.MoveBody(Host.Enemy, new Vector3(8.6f, 0.155f, 10f));
         StandInHost.MovePlayer(new Vector3(8f, 0f, 12.5f));
         StandInHost.Wait(1.5f);
