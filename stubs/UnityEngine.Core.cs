@@ -218,7 +218,7 @@ namespace UnityEngine
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-        private Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
+        internal Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
 
         public Vector3 position
         {

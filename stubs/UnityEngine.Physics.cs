@@ -51,8 +51,7 @@ namespace UnityEngine
         internal (Vector3 min, Vector3 max) WorldBox()
         {
             (Vector3 c, Vector3 h) = LocalBox();
-            Vector3 s = Vector3.one;
-            for (Transform t = transform; t != null; t = t.parent) s = Vector3.Scale(s, t.localScale);
+            Vector3 s = transform.lossyScale;
             Vector3 center = transform.position + transform.rotation * Vector3.Scale(s, c);
             Vector3 half = new Vector3(Math.Abs(h.x * s.x), Math.Abs(h.y * s.y), Math.Abs(h.z * s.z));
             return (center - half, center + half);
