@@ -126,8 +126,12 @@ public static class StandInHost
 
     public static void MovePlayer(Vector3 position) => PlayerAvatar.instance.transform.position = position;
 
-    /// <summary>Moves the enemy's body; its nav agent stays where it was.</summary>
-    public static void MoveBody(Enemy enemy, Vector3 position) => enemy.Rigidbody.transform.position = position;
+    /// <summary>Puts the enemy's body there at rest; its nav agent stays where it was.</summary>
+    public static void MoveBody(Enemy enemy, Vector3 position)
+    {
+        enemy.Rigidbody.transform.position = position;
+        enemy.Rigidbody.rb.linearVelocity = Vector3.zero;
+    }
 
     public static void Grab(Enemy enemy)
     {
