@@ -216,7 +216,7 @@ public class Plugin : BaseUnityPlugin
     private float lastDebugSpawn = -10f;
     /// <summary>
     /// -1 means the current generated level has not been seen ready yet; it is reset whenever no
-    /// generated level exists.
+    /// generated level exists or the current one is handled.
     /// </summary>
     private float levelReadyTime = -1f;
     /// <summary>
@@ -245,7 +245,8 @@ public class Plugin : BaseUnityPlugin
         var gen = LevelGenerator.Instance;
         // Resetting the ready time between levels gives the next level a fresh timer.
         if (gen == null || !gen.Generated) { levelReadyTime = -1f; return; }
-        if (gen == handledLevel) return;
+        // A handled level drops its ready time, so the next generation starts its own timer and roll.
+        if (gen == handledLevel) { levelReadyTime = -1f; return; }
 
         try
         {

@@ -42,6 +42,10 @@ public class LevelTests
         StandInHost.GenerateLevel();
         StandInHost.Wait(6f);
         Assert.Matches(@"No Faussaire in this level \(roll \d+ >= 0\)\.", Host.Log);
+        StandInHost.GenerateLevel();
+        StandInHost.Wait(6f);
+        Assert.Equal(2, Host.Count("No Faussaire in this level"));
+        Assert.Null(Host.Ai);
 
         Host.Start(Bonus);
         StandInHost.GenerateLevel();
