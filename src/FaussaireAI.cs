@@ -1158,12 +1158,13 @@ namespace Faussaire
             ResetVisuals();
             if (!SemiFunc.IsMasterClientOrSingleplayer())
                 return;
-            // A debug placement keeps its disguise and position
+            // A debug or bonus placement keeps its position
             bool moved = Time.time < SkipTeleportUntil;
-            // A debug placement keeps its disguise and its position, and uses the skip window only
-            // once.
-            if (!moved)
+            // A placement uses the skip window only once. Only a body DebugBring spawned keeps the
+            // disguise it chose; every other spawn picks a weighted one.
+            if (!keepDisguise)
                 SetDisguise(DisguiseLayout.Pick(disguiseRng));
+            keepDisguise = false;
             if (moved)
                 SkipTeleportUntil = 0f;
             string spot = moved ? "placed" : null;
@@ -1196,6 +1197,8 @@ namespace Faussaire
 
         /// <summary>Until this time, the next spawn keeps the placed position instead of loot</summary>
         internal static float SkipTeleportUntil;
+        /// <summary>Set by DebugBring, so the spawn it starts keeps the disguise it just chose</summary>
+        private bool keepDisguise;
 
         /// <summary>
         ///     Debug: switch to the next weighted disguise, spawn the monster if needed and put its
@@ -1223,6 +1226,7 @@ namespace Faussaire
             {
                 // Keep the spawn from moving it to loot
                 SkipTeleportUntil = Time.time + 5f;
+                keepDisguise = true;
                 parent.Spawn();
             }
             enemy.EnemyTeleported(pos);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Faussaire;
 using HarmonyLib;
@@ -61,10 +62,11 @@ internal static class Host
     public static bool Bite => Model.Find("Hurt Collider").gameObject.activeSelf;
     public static bool EyeDrawn => Model.Find("LidPivot/Eye").GetComponent<Renderer>().enabled;
 
-    /// <summary>A bonus Faussaire next to loot, disguised, with the body and player placed.</summary>
+    /// <summary>A bonus Faussaire next to loot, disguised as the vase, with the body and player placed.</summary>
     public static void Spawned(Vector3 body, Vector3 player, params string[] settings)
     {
-        Start(settings.Length > 0 ? settings : new[] { "PoolWeight = 0", "BonusChance = 100" });
+        Start((settings.Length > 0 ? settings : new[] { "PoolWeight = 0", "BonusChance = 100" })
+            .Concat(new[] { "ChestWeight = 0", "ClockWeight = 0", "PiggyBankWeight = 0" }).ToArray());
         StandInHost.GenerateLevel();
         StandInHost.Wait(6f);
         StandInHost.MoveBody(Enemy, body);

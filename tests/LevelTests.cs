@@ -58,7 +58,7 @@ public class LevelTests
     [Fact]
     public void J5_DebugKeySpawnsThenBringsWithACooldown()
     {
-        Host.Start("PoolWeight = 0", "EnableSpawnKey = true");
+        Host.Start("PoolWeight = 0", "EnableSpawnKey = true", "VaseWeight = 0", "ChestWeight = 0", "ClockWeight = 0");
         StandInHost.Key(KeyCode.F10);
         Assert.Contains("Spawn key only works inside a level.", Host.Log);
         StandInHost.GenerateLevel();
@@ -68,7 +68,8 @@ public class LevelTests
         Assert.Contains("[Debug] Faussaire spawned at (10.00, 0.20, 12.50).", Host.Log);
         StandInHost.Wait(1f);
         Assert.Equal(new Vector3(10f, 0.2f, 12.5f), Host.Body);
-        Assert.Equal("FaussaireModel", Host.Model.name);
+        Assert.Equal("FaussaireModel_pig", Host.Model.name);
+        Plugin.CfgChestWeight.Value = 25;
         StandInHost.Key(KeyCode.F10);
         StandInHost.Wait(0.5f);
         StandInHost.Key(KeyCode.F10);
