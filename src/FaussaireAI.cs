@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
@@ -100,8 +99,7 @@ namespace Faussaire
         /// <summary>
         /// Every instance adds itself in Awake. Destroyed entries are only pruned by Existing.
         /// </summary>
-        internal static readonly System.Collections.Generic.List<FaussaireAI> All =
-            new System.Collections.Generic.List<FaussaireAI>();
+        internal static readonly List<FaussaireAI> All = new List<FaussaireAI>();
 
         // Frame on which the disguised body was last held locally
         private static int lastDisguisedGrabFrame = -100;
@@ -124,13 +122,13 @@ namespace Faussaire
         /// bound.
         /// </summary>
         private int disguise = -1;
-        private DisguiseLayout L;
+        private DisguiseLayout layout;
 
         /// <summary>
         /// A model's own sound wins over the shared one.
         /// </summary>
-        private Sound Clink => L != null && L.Clink != null ? L.Clink : Sounds.Clink;
-        private Sound Shatter => L != null && L.Shatter != null ? L.Shatter : Sounds.Shatter;
+        private Sound Clink => layout != null && layout.Clink != null ? layout.Clink : Sounds.Clink;
+        private Sound Shatter => layout != null && layout.Shatter != null ? layout.Shatter : Sounds.Shatter;
         private Transform capT;
         private CapsuleCollider capsule;
         private int fakeValue;
@@ -225,7 +223,7 @@ namespace Faussaire
 
             // The roll is scaled by the model's factor and snapped to 50: 1234 × 1.5 = 1851, then
             // 1851/50 = 37.02, so the price is 1850.
-            fakeValue = Mathf.RoundToInt(baseFake * (L != null ? L.PriceFactor : 1f) / 50f) * 50;
+            fakeValue = Mathf.RoundToInt(baseFake * (layout != null ? layout.PriceFactor : 1f) / 50f) * 50;
             ResetVisuals();
         }
 
@@ -333,7 +331,7 @@ namespace Faussaire
             if (d == disguise)
                 return;
             disguise = d;
-            L = DisguiseLayout.All[d];
+            layout = DisguiseLayout.All[d];
             // Only the bound model stays active, which keeps its renderers the only ones found
             // below.
             for (int i = 0; i < models.Length; i++)
@@ -353,17 +351,17 @@ namespace Faussaire
             if (hurtGO)
             {
                 hurtGO.transform.SetParent(model, false);
-                hurtGO.transform.localPosition = L.HurtPos;
+                hurtGO.transform.localPosition = layout.HurtPos;
                 hurtGO.transform.localRotation = Quaternion.identity;
-                hurtGO.transform.localScale = L.HurtScale;
+                hurtGO.transform.localScale = layout.HurtScale;
             }
             // The body collider, refitted per model, its bottom at the feet
             if (capsule)
             {
                 // Height is never below the diameter. Radius 0.2 with height 0.3 becomes 0.4,
                 // centred 0.045 above the pivot (−0.155 + 0.2), with its bottom at the feet.
-                float h = Mathf.Max(L.ColliderHeight, 2f * L.ColliderRadius);
-                capsule.radius = L.ColliderRadius;
+                float h = Mathf.Max(layout.ColliderHeight, 2f * layout.ColliderRadius);
+                capsule.radius = layout.ColliderRadius;
                 capsule.height = h;
                 capsule.center = Vector3.zero;
                 capsule.direction = 1;
@@ -372,7 +370,7 @@ namespace Faussaire
             renderers = model.GetComponentsInChildren<Renderer>(true);
             // Each model's fake price: the same roll, scaled by its price factor (50 steps)
             if (baseFake > 0)
-                fakeValue = Mathf.RoundToInt(baseFake * L.PriceFactor / 50f) * 50;
+                fakeValue = Mathf.RoundToInt(baseFake * layout.PriceFactor / 50f) * 50;
             // Animation restarts closed with teeth and eye hidden, so a swap never shows a
             // half-open mouth of the old model.
             lidAngle = teethS = tongueOut = eyeOpen = lightI = 0f;
@@ -389,7 +387,7 @@ namespace Faussaire
         private void SetDisguise(int d)
         {
             BindModel(d);
-            Plugin.Log.LogInfo($"[Faussaire] Disguised as a {L.Key} (fake price {fakeValue} $).");
+            Plugin.Log.LogInfo($"[Faussaire] Disguised as a {layout.Key} (fake price {fakeValue} $).");
             // The master applied it already, so only the others are told.
             if (GameManager.Multiplayer())
                 photonView.RPC(nameof(FaussaireDisguiseRPC), RpcTarget.Others, disguise);
@@ -671,7 +669,7 @@ namespace Faussaire
             // Players, grab objects and enemies are cut from the mask, so carried loot and this
             // body never block the sight line.
             if (losMask == -1)
-                losMask = (int) SemiFunc.LayerMaskGetVisionObstruct() &
+                losMask = SemiFunc.LayerMaskGetVisionObstruct() &
                           ~LayerMask.GetMask("Player", "PhysGrabObject", "Enemy");
 
             // 0.35 m up is roughly mouth height.
@@ -717,10 +715,10 @@ namespace Faussaire
             float footY = pos.y - FootOffset;
             Vector3 vel = prb.linearVelocity;
             float hSpeed = new Vector2(vel.x, vel.z).magnitude;
-            Vector3 np = enemy.NavMeshAgent.transform.position;
+            Vector3 agentPos = enemy.NavMeshAgent.transform.position;
 
             // The direction the body is being pushed, and where the target is (flat)
-            Vector3 push = Flat(np - pos);
+            Vector3 push = Flat(agentPos - pos);
             Vector3 toTarget = Flat(target.transform.position - pos);
             float tDist = toTarget.magnitude;
 
@@ -768,7 +766,7 @@ namespace Faussaire
                 Vector3 dir = push.sqrMagnitude > 0.04f ? push : toTarget;
                 // The agent standing higher than the feet means a step up, which sets the landing
                 // height and the least clearance.
-                float obstY = Mathf.Max(0f, np.y - footY);
+                float obstY = Mathf.Max(0f, agentPos.y - footY);
                 float top = ClearHeight(pos, dir, 0.9f);
                 if (top >= 0f)
                 {
@@ -856,18 +854,18 @@ namespace Faussaire
             Rigidbody rb = erb.rb;
             // Measure the real fall acceleration (includes the rigidbody's custom gravity) so the
             // launch velocity makes good on the planned arc instead of overshooting it
-            float gg = EffectiveGravity(rb);
+            float gravity = EffectiveGravity(rb);
             float footY = rb.position.y - FootOffset;
 
             // Apex comfortably over the obstacle and the landing
             float apexH = Mathf.Clamp(Mathf.Max(clearTop + 0.25f, landDy + 0.3f), 0.4f, 1.7f);
             // Worked example, g = 9.81, clearTop 0.5, landDy 0: apex 0.75 m, launch 3.84 m/s, 0.39
             // s up, 0.39 s down, 0.78 s total.
-            float vyUp = Mathf.Sqrt(2f * gg * apexH); // launch speed
-            float tMid = vyUp / gg; // time to apex
+            float vyUp = Mathf.Sqrt(2f * gravity * apexH); // launch speed
+            float tMid = vyUp / gravity; // time to apex
             // The fall height is at least 0.05, so a landing near apex height still gets a fall
             // time.
-            float tTotal = tMid + Mathf.Sqrt(2f * Mathf.Max(0.05f, apexH - landDy) / gg);
+            float tTotal = tMid + Mathf.Sqrt(2f * Mathf.Max(0.05f, apexH - landDy) / gravity);
 
             reach = Mathf.Max(0.5f, reach);
             leapDir = Flat(dir).normalized;
@@ -921,11 +919,11 @@ namespace Faussaire
             {
                 // This runs once: phase 2 is never left for phase 1.
                 leapPhase = 2;
-                float gg = EffectiveGravity(rb);
+                float gravity = EffectiveGravity(rb);
                 float aboveLand = Mathf.Max(0f, footY - leapLandY);
                 // Time to fall to the landing height from the current rise. With v.y 1, 0.5 m
                 // above the landing and g 9.81, that is 0.44 s.
-                float tDown = (v.y + Mathf.Sqrt(Mathf.Max(0f, v.y * v.y + 2f * gg * aboveLand))) / gg;
+                float tDown = (v.y + Mathf.Sqrt(Mathf.Max(0f, v.y * v.y + 2f * gravity * aboveLand))) / gravity;
                 // Distance covered so far, on the XZ plane only
                 float walked = Flat(rb.position - leapStartPos).magnitude;
                 // The rest of the reach is covered in that time at 1–5 m/s, never planning under
@@ -1170,7 +1168,7 @@ namespace Faussaire
             string spot = moved ? "placed" : null;
             // Placement falls back from next-to-loot to a level spawn point. If both fail, the
             // state is left as it was.
-            if (spot == null && TryFindLootSpot(15f, out Vector3 lootPos, out Quaternion _))
+            if (spot == null && TryFindLootSpot(Plugin.MinPlayerDistance, out Vector3 lootPos, out Quaternion _))
             {
                 enemy.EnemyTeleported(lootPos);
                 spot = "next to loot";
@@ -1585,9 +1583,9 @@ namespace Faussaire
             tongueOut = Damp(tongueOut, reveal ? 1f : 0f, 7f, dt);
 
             // Tongue endpoints are per model (DisguiseLayout)
-            tongue.localPosition = Vector3.Lerp(L.TongueInPos, L.TongueOutPos, tongueOut);
+            tongue.localPosition = Vector3.Lerp(layout.TongueInPos, layout.TongueOutPos, tongueOut);
 
-            float rotX = Mathf.Lerp(L.TongueInRotX, L.TongueOutRotX, tongueOut) +
+            float rotX = Mathf.Lerp(layout.TongueInRotX, layout.TongueOutRotX, tongueOut) +
                          tongueOut * 5f * Mathf.Sin(t * 4.1f);
             float rotY = tongueOut * 10f * Mathf.Sin(t * 6.3f);
             tongue.localRotation = Quaternion.Euler(rotX, rotY, 0f);
@@ -1624,9 +1622,9 @@ namespace Faussaire
             if (eyeLight)
             {
                 eyeLight.intensity = lightI;
-                bool lon = lightI > 0.02f;
-                if (eyeLight.enabled != lon)
-                    eyeLight.enabled = lon;
+                bool lightOn = lightI > 0.02f;
+                if (eyeLight.enabled != lightOn)
+                    eyeLight.enabled = lightOn;
             }
 
             AnimateBody(dt, stunned);
