@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -197,7 +196,7 @@ public class Plugin : BaseUnityPlugin
         rarity.name = "Faussaire Rarity";
         // Never below 1, so a PoolWeight of 0 still yields a valid rarity. Example: 150 gives a
         // chance of 150, and 0 gives 1.
-        rarity.chance = Mathf.Max(1f, (float)CfgPoolWeight.Value);
+        rarity.chance = Mathf.Max(1f, CfgPoolWeight.Value);
         rarity.hideFlags = HideFlags.DontUnloadUnusedAsset;
         Setup.rarityPreset = rarity;
 
@@ -344,12 +343,12 @@ public class Plugin : BaseUnityPlugin
             if (!SemiFunc.IsMasterClientOrSingleplayer()) { Log.LogInfo("[Debug] Only the host can spawn the Faussaire."); return; }
             if (!SemiFunc.RunIsLevel() || PlayerAvatar.instance == null) { Log.LogInfo("[Debug] Spawn key only works inside a level."); return; }
 
-            var cam = PlayerAvatar.instance.transform;
+            var avatar = PlayerAvatar.instance.transform;
             // Flattening the facing keeps the spot 2.5 m ahead horizontally and 0.2 m up, even
             // when the avatar is pitched. A facing straight up or down flattens to a zero vector,
             // placing the spot at the avatar's position plus 0.2 m.
-            Vector3 fwd = Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized;
-            Vector3 pos = cam.position + fwd * 2.5f + Vector3.up * 0.2f;
+            Vector3 fwd = Vector3.ProjectOnPlane(avatar.forward, Vector3.up).normalized;
+            Vector3 pos = avatar.position + fwd * 2.5f + Vector3.up * 0.2f;
 
             var existing = FaussaireAI.Existing();
             if (existing != null)
@@ -383,7 +382,7 @@ internal static class DirectorExcludePatch
         int removed = Strip(__instance.enemiesDifficulty1)
                     + Strip(__instance.enemiesDifficulty2)
                     + Strip(__instance.enemiesDifficulty3);
-        if (removed > 0) Plugin.Log.LogInfo($"[Faussaire] Removed from the regular monster picks (spawns as one extra per level).");
+        if (removed > 0) Plugin.Log.LogInfo("[Faussaire] Removed from the regular monster picks (spawns as one extra per level).");
     }
 
     private static int Strip(List<EnemySetup> list)
