@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Faussaire
@@ -18,13 +17,13 @@ namespace Faussaire
         /// </summary>
         public static GameObject Build()
         {
-            GameObject gnom = Resource.Load<GameObject>("Enemies/Enemy - Gnome");
-            if (gnom == null)
+            GameObject gnome = Resource.Load<GameObject>("Enemies/Enemy - Gnome");
+            if (gnome == null)
             {
                 throw new Exception("Vanilla prefab 'Enemies/Enemy - Gnome' not found");
             }
 
-            GameObject root = UnityEngine.Object.Instantiate(gnom, Plugin.Holder.transform);
+            GameObject root = UnityEngine.Object.Instantiate(gnome, Plugin.Holder.transform);
             root.name = "Enemy - Faussaire";
             Transform enable = root.transform.Find("Enable");
             Transform controller = enable.Find("Controller");
@@ -40,7 +39,7 @@ namespace Faussaire
             DisguiseLayout.Init();
             // Sounds are read from the untouched asset because the clone's animator components are
             // destroyed next.
-            CollectSounds(gnom);
+            CollectSounds(gnome);
 
             // Peel the living gnome off layer by layer.
             Kill(controller.GetComponent<EnemyGnome>());
@@ -205,16 +204,16 @@ namespace Faussaire
 
                 // Duck: transform, bite, tongue, hurt, death and notice sounds.
                 GameObject duckAsset = Resource.Load<GameObject>("Enemies/Enemy - Duck");
-                EnemyDuckAnim anim = duckAsset ? duckAsset.GetComponentInChildren<EnemyDuckAnim>(true) : null;
-                if (anim)
+                EnemyDuckAnim duckAnim = duckAsset ? duckAsset.GetComponentInChildren<EnemyDuckAnim>(true) : null;
+                if (duckAnim)
                 {
-                    Sounds.Reveal = anim.transformSound;
-                    Sounds.Bite = anim.biteSound;
-                    Sounds.TongueOut = anim.mouthExtendSound;
-                    Sounds.TongueIn = anim.mouthRetractSound;
-                    Sounds.Hurt = anim.hurtSound;
-                    Sounds.Death = anim.deathSound;
-                    Sounds.Notice = anim.noticeSound;
+                    Sounds.Reveal = duckAnim.transformSound;
+                    Sounds.Bite = duckAnim.biteSound;
+                    Sounds.TongueOut = duckAnim.mouthExtendSound;
+                    Sounds.TongueIn = duckAnim.mouthRetractSound;
+                    Sounds.Hurt = duckAnim.hurtSound;
+                    Sounds.Death = duckAnim.deathSound;
+                    Sounds.Notice = duckAnim.noticeSound;
                 }
 
                 // Vase: generic clink and shatter.
@@ -227,24 +226,24 @@ namespace Faussaire
                 }
 
                 // Per-disguise preset; a missing one is only logged.
-                foreach (DisguiseLayout L in DisguiseLayout.All)
+                foreach (DisguiseLayout layout in DisguiseLayout.All)
                 {
-                    var presetAsset = Resource.Load<GameObject>(L.SoundPreset);
+                    var presetAsset = Resource.Load<GameObject>(layout.SoundPreset);
                     var preset = presetAsset ? presetAsset.GetComponent<ValuableObject>() : null;
                     if (preset && preset.audioPreset)
                     {
-                        L.Clink = preset.audioPreset.impactLight;
-                        L.Shatter = preset.audioPreset.destroy;
+                        layout.Clink = preset.audioPreset.impactLight;
+                        layout.Shatter = preset.audioPreset.destroy;
                     }
                     else
                     {
-                        Plugin.Log.LogDebug("No sound preset for disguise " + L.Key + " (" + L.SoundPreset + ")");
+                        Plugin.Log.LogDebug("No sound preset for disguise " + layout.Key + " (" + layout.SoundPreset + ")");
                     }
                 }
 
                 Plugin.Log.LogDebug(string.Format(
                     "Sounds: duck={0} vase={1} gnome={2}",
-                    anim != null, valuable != null, gnomeAnim != null));
+                    duckAnim != null, valuable != null, gnomeAnim != null));
             }
             catch (Exception e)
             {
@@ -252,10 +251,10 @@ namespace Faussaire
             }
         }
 
-        internal static string ModelName(DisguiseLayout L)
+        internal static string ModelName(DisguiseLayout layout)
         {
             // The vase keeps the unsuffixed name. Any other key k gives FaussaireModel_k.
-            return L.Key == "vase" ? "FaussaireModel" : "FaussaireModel_" + L.Key;
+            return layout.Key == "vase" ? "FaussaireModel" : "FaussaireModel_" + layout.Key;
         }
 
         // === Baked model mesh ===
@@ -335,13 +334,13 @@ namespace Faussaire
             return dict;
         }
 
-        private static Material[] MakeMaterials(DisguiseLayout L)
+        private static Material[] MakeMaterials(DisguiseLayout layout)
         {
             // LoadImage resizes the texture to the decoded image. Apply(true, true) then builds
             // mipmaps and makes the texture non-readable.
             Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-            ImageConversion.LoadImage(tex, Resource.Embedded(L.AtlasRes), false);
-            tex.name = "Faussaire Atlas " + L.Key;
+            ImageConversion.LoadImage(tex, Resource.Embedded(layout.AtlasRes), false);
+            tex.name = "Faussaire Atlas " + layout.Key;
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Trilinear;
             tex.anisoLevel = 4;
@@ -366,7 +365,7 @@ namespace Faussaire
             // 3 metal.
             return new[]
             {
-                Mat("Faussaire Body", L.Gloss),
+                Mat("Faussaire Body", layout.Gloss),
                 Mat("Faussaire Flesh", 0.55f),
                 Mat("Faussaire Eye", 0.9f),
                 Mat("Faussaire Metal", 0.75f, 0.8f)
@@ -375,7 +374,7 @@ namespace Faussaire
             Material Mat(string n, float gloss, float metal = 0f)
             {
                 var m = baseMat ? new Material(baseMat) : new Material(shader);
-                m.name = n + " " + L.Key;
+                m.name = n + " " + layout.Key;
                 m.mainTexture = tex;
                 m.color = Color.white;
                 // The borrowed shader may lack these Standard property names, so each one is
@@ -393,14 +392,14 @@ namespace Faussaire
             }
         }
 
-        private static Transform BuildModel(Transform parent, DisguiseLayout L)
+        private static Transform BuildModel(Transform parent, DisguiseLayout layout)
         {
             // Each call reloads mesh and atlas, so every disguise gets its own Mesh, texture and
             // material instances.
-            Dictionary<string, Part> parts = LoadMeshes(Resource.Embedded(L.MeshRes));
-            Material[] mats = MakeMaterials(L);
+            Dictionary<string, Part> parts = LoadMeshes(Resource.Embedded(layout.MeshRes));
+            Material[] mats = MakeMaterials(layout);
 
-            GameObject model = new GameObject(ModelName(L));
+            GameObject model = new GameObject(ModelName(layout));
             model.transform.SetParent(parent, false);
             // The collider and bite add RigidbodyHeight back, which keeps their heights tied to
             // this offset.
@@ -409,19 +408,19 @@ namespace Faussaire
             // A missing part name throws KeyNotFoundException. Every mesh file needs lower,
             // teeth_lower, tongue, upper, teeth_upper and eye.
             MakePart("Lower", parts["lower"], mats, model.transform, Vector3.zero);
-            MakePart("TeethLower", parts["teeth_lower"], mats, model.transform, L.TeethLowerPivot);
-            Transform tongue = MakePart("Tongue", parts["tongue"], mats, model.transform, L.TongueInPos);
-            tongue.localRotation = Quaternion.Euler(L.TongueInRotX, 0f, 0f);
+            MakePart("TeethLower", parts["teeth_lower"], mats, model.transform, layout.TeethLowerPivot);
+            Transform tongue = MakePart("Tongue", parts["tongue"], mats, model.transform, layout.TongueInPos);
+            tongue.localRotation = Quaternion.Euler(layout.TongueInRotX, 0f, 0f);
 
             // Upper half, upper teeth and eye hang from LidPivot at the hinge, so rotating the
             // pivot moves them together.
             GameObject pivot = new GameObject("LidPivot");
             pivot.transform.SetParent(model.transform, false);
-            pivot.transform.localPosition = L.Hinge;
+            pivot.transform.localPosition = layout.Hinge;
             MakePart("Upper", parts["upper"], mats, pivot.transform, Vector3.zero);
             MakePart("TeethUpper", parts["teeth_upper"], mats, pivot.transform, Vector3.zero);
 
-            Transform eye = MakePart("Eye", parts["eye"], mats, pivot.transform, L.EyeInLid);
+            Transform eye = MakePart("Eye", parts["eye"], mats, pivot.transform, layout.EyeInLid);
             GameObject glow = new GameObject("EyeLight");
             glow.transform.SetParent(eye, false);
             glow.transform.localPosition = new Vector3(0f, -0.07f, 0f);
