@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 
 namespace Faussaire;
@@ -90,22 +89,22 @@ internal static class Lang
             if (Time.unscaledTime - codeAt < 1f) return code;   // refreshed ~once a second
             codeAt = Time.unscaledTime;
             // A missing config entry behaves as Auto.
-            var dev = Cfg != null ? Cfg.Value : "Auto";
-            if (string.IsNullOrEmpty(dev) ||
-                dev.Trim().Equals("Auto", StringComparison.OrdinalIgnoreCase))
+            var requested = Cfg != null ? Cfg.Value : "Auto";
+            if (string.IsNullOrEmpty(requested) ||
+                requested.Trim().Equals("Auto", StringComparison.OrdinalIgnoreCase))
             {
-                dev = "en";
+                requested = "en";
                 try
                 {
                     // Any exception while reading the selected locale leaves the code at English.
                     var locale = LocalizationSettings.SelectedLocale;
-                    if (locale != null) dev = locale.Identifier.Code;
+                    if (locale != null) requested = locale.Identifier.Code;
                 }
                 catch (Exception) { }
             }
             // Both the config choice and the game locale pass through Normalize, so Code is always
             // one of the entries of Codes.
-            code = Normalize(dev);
+            code = Normalize(requested);
             return code;
         }
     }
@@ -178,4 +177,4 @@ internal static class Lang
         { "sv", "Förfalskare" },
         { "th", "นักปลอมแปลง" },
     };
-};
+}
