@@ -1,10 +1,4 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
 using Random = System.Random;
 
@@ -64,18 +58,18 @@ namespace Faussaire
         {
             // Runs once, and later calls keep the first array.
             if (All != null) return;
-            var procedural = new DisguiseLayout
+            var vase = new DisguiseLayout
             {
                 Key = "vase", Hinge = ModelLayout.Hinge, EyeInLid = ModelLayout.EyeInLid, TeethLowerPivot = ModelLayout.TeethLowerPivot,
-                TongueInPos = ModelLayout.TongueInPos, TongueInRotX = -64f, TongueOutPos = ModelLayout.TongueOutPos, TongueOutRotX = -3f,
-                Seam = 0.3f, Height = 0.56f, RadiusMax = 0.176f, ColliderRadius = 0.165f, ColliderHeight = 0.56f,
+                TongueInPos = ModelLayout.TongueInPos, TongueInRotX = ModelLayout.TongueInRotX, TongueOutPos = ModelLayout.TongueOutPos, TongueOutRotX = ModelLayout.TongueOutRotX,
+                Seam = ModelLayout.Seam, Height = ModelLayout.Height, RadiusMax = ModelLayout.RadiusMax, ColliderRadius = 0.165f, ColliderHeight = 0.56f,
                 HurtPos = new Vector3(0f, 0.32000002f, 0.16f), HurtScale = new Vector3(0.45f, 0.42f, 0.55f), PriceFactor = 1f,
                 MeshRes = "Faussaire.faussaire.mesh", AtlasRes = "Faussaire.atlas.png",
                 SoundPreset = "Valuables/03 Medium/Valuable Manor Vase", Gloss = 0.78f
             };
             // The vase is always index 0, which Pick returns as its fallback, so it must stay
             // first.
-            var list = new List<DisguiseLayout> { procedural };
+            var list = new List<DisguiseLayout> { vase };
             foreach (var g in Generated)
             {
                 // Generated entries are shared static objects filled in here, so their resource
