@@ -1,7 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Faussaire
