@@ -242,10 +242,9 @@ public class Plugin : BaseUnityPlugin
     {
         if (Setup == null) return;
         var gen = LevelGenerator.Instance;
-        // Resetting the ready time between levels gives the next level a fresh timer.
-        if (gen == null || !gen.Generated) { levelReadyTime = -1f; return; }
-        // A handled level drops its ready time, so the next generation starts its own timer and roll.
-        if (gen == handledLevel) { levelReadyTime = -1f; return; }
+        // Resetting the ready time between levels, and once a level is handled, gives the next
+        // generation its own timer and roll.
+        if (gen == null || !gen.Generated || gen == handledLevel) { levelReadyTime = -1f; return; }
 
         try
         {
